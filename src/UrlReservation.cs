@@ -2,17 +2,23 @@ namespace zSslBindingsEditor;
 
 public class UrlReservation
 {
-    public UrlReservation(string port, string url, bool isReserved, int? portNumber)
+    public UrlReservation(string url, string details, bool isReserved, int? portNumber)
     {
-        Port = port;
+        Port = portNumber;
         Url = url;
+        Details = details;
         // Only a reserved entry with a known port number offers a delete button; placeholder and
         // error rows pass false and null so they never do.
         CanDelete = isReserved && portNumber.HasValue;
     }
 
-    public string Port { get; }
+    public int? Port { get; }
     public string Url { get; }
-    public string Details { get; init; } = "";
+    public string Details { get; }
     public bool CanDelete { get; }
+
+    /// <summary>
+    /// A null port renders as an empty cell, not as zero.
+    /// </summary>
+    public string PortText => Port?.ToString() ?? "";
 }

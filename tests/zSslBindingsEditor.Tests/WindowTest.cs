@@ -1,0 +1,74 @@
+using System.Diagnostics;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+
+[assembly: AvaloniaTestApplication(typeof(zSslBindingsEditor.Tests.WindowTest))]
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace zSslBindingsEditor.Tests;
+
+/// <summary>
+/// Each test gets its own netsh state and ApplicationData folder, with stubs/netsh first on PATH.
+/// </summary>
+public class WindowTest : IDisposable
+{
+    private static readonly string Stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs"));
+
+    protected readonly string Folder = Directory.CreateTempSubdirectory("zssl-").FullName;
+
+    public WindowTest()
+    {
+        var path = Environment.GetEnvironmentVariable("PATH") ?? "";
+        if (!path.StartsWith(Stubs + ":"))
+        {
+            Environment.SetEnvironmentVariable("PATH", Stubs + ":" + path);
+        }
+
+        Environment.SetEnvironmentVariable("NETSH_STATE", Path.Combine(Folder, "netsh.json"));
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Folder);
+    }
+
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+
+    public void Dispose() => Directory.Delete(Folder, recursive: true);
+
+    protected static string Netsh(string arguments)
+    {
+        using var process = Process.Start(new ProcessStartInfo("netsh", arguments) { RedirectStandardOutput = true })!;
+        var output = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        return output;
+    }
+
+    protected static async Task<MainWindow> OpenAsync()
+    {
+        var window = new MainWindow();
+        window.Show();
+        await WaitFor(() => window.StatusText.StartsWith("Načteno"));
+        return window;
+    }
+
+    protected static async Task WaitFor(Func<bool> condition)
+    {
+        var watch = Stopwatch.StartNew();
+        while (!condition())
+        {
+            Assert.True(watch.Elapsed < TimeSpan.FromSeconds(10), "Timed out.");
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(10);
+        }
+    }
+
+    protected static async Task Click(Visual root, Func<Button, bool> match)
+    {
+        await WaitFor(() => root.GetVisualDescendants().OfType<Button>().Any(match));
+        root.GetVisualDescendants().OfType<Button>().First(match).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+    }
+
+    protected static Task Click(Visual root, string content) => Click(root, button => Equals(button.Content, content));
+}
