@@ -123,7 +123,7 @@ public sealed class NetshHttpService
 
     public IReadOnlyList<CertificateOption> GetLocalMachineCertificates()
     {
-        using var store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
+        using var store = new X509Store(StoreName.My, OperatingSystem.IsWindows() ? StoreLocation.LocalMachine : StoreLocation.CurrentUser);
         store.Open(OpenFlags.ReadOnly);
 
         return store.Certificates

@@ -35,7 +35,7 @@ public class WindowTest : IDisposable
     public static AppBuilder BuildAvaloniaApp() =>
         AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 
-    public void Dispose() => Directory.Delete(Folder, recursive: true);
+    public virtual void Dispose() => Directory.Delete(Folder, recursive: true);
 
     protected static string Netsh(string arguments)
     {
@@ -68,6 +68,12 @@ public class WindowTest : IDisposable
     {
         await WaitFor(() => root.GetVisualDescendants().OfType<Button>().Any(match));
         root.GetVisualDescendants().OfType<Button>().First(match).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+    }
+
+    protected static async Task<Window> Dialog(Window owner, string title)
+    {
+        await WaitFor(() => owner.OwnedWindows.Any(window => window.Title == title));
+        return owner.OwnedWindows.First(window => window.Title == title);
     }
 
     protected static Task Click(Visual root, string content) => Click(root, button => Equals(button.Content, content));
