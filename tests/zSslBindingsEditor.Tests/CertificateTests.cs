@@ -87,8 +87,7 @@ public class CertificateTests : WindowTest
         ports = portDialog.GetVisualDescendants().OfType<DataGrid>().Single();
         ports.SelectedItem = ((IEnumerable<ReservationPortInfo>)ports.ItemsSource!).Single(row => row.Port == 8443);
         await Click(portDialog, "Přidej certifikát");
-        await Click(await Dialog(window, "Certifikat už existuje"), "Ne");
-        await WaitFor(() => window.OwnedWindows.Count == 0);
+        await Answer(window, "Certifikat už existuje", "Ne");
         Assert.True(HasBinding("IP:port:0.0.0.0:8443", "AA"));
 
         await Click(window, "SSL binding (certifikát)");

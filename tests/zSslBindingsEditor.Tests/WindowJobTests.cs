@@ -9,13 +9,6 @@ public class WindowJobTests : WindowTest
     private static Task ClickIcon(Window window, object row, string tip) =>
         Click(window, button => button.Tag == row && Equals(ToolTip.GetTip(button), tip));
 
-    private static async Task Answer(Window window, string title, string answer)
-    {
-        var dialog = await Dialog(window, title);
-        await Click(dialog, answer);
-        await WaitFor(() => window.OwnedWindows.Count == 0);
-    }
-
     [AvaloniaFact]
     public async Task Selecting_a_binding_fills_the_detail_pane_and_its_ports_reservations()
     {

@@ -76,5 +76,11 @@ public class WindowTest : IDisposable
         return owner.OwnedWindows.First(window => window.Title == title);
     }
 
+    protected static async Task Answer(Window window, string title, string answer)
+    {
+        await Click(await Dialog(window, title), answer);
+        await WaitFor(() => window.OwnedWindows.Count == 0);
+    }
+
     protected static Task Click(Visual root, string content) => Click(root, button => Equals(button.Content, content));
 }
