@@ -599,7 +599,6 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
         var portsGrid = new DataGrid
         {
             ItemsSource = ports,
-            SelectedItem = ports.FirstOrDefault(),
             AutoGenerateColumns = false,
             CanUserResizeColumns = true,
             CanUserSortColumns = true,
@@ -612,6 +611,7 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
         portsGrid.Columns.Add(new DataGridTextColumn { Header = "Port", Binding = new Avalonia.Data.Binding("Port"), Width = new DataGridLength(90) });
         portsGrid.Columns.Add(new DataGridTextColumn { Header = "Rezervace", Binding = new Avalonia.Data.Binding("ReservationText"), Width = new DataGridLength(100) });
         portsGrid.Columns.Add(new DataGridTextColumn { Header = "Existuje certifikát", Binding = new Avalonia.Data.Binding("CertificateText"), Width = new DataGridLength(1, DataGridLengthUnitType.Star) });
+        portsGrid.SelectedItem = ports.FirstOrDefault();
 
         var addButton = new Button
         {

@@ -76,6 +76,7 @@ public class CertificateTests : WindowTest
         Assert.Equal(
             new[] { "7443 NE 0.0.0.0:7443", "8443 ANO 0.0.0.0:8443", "9443 ANO NE" },
             rows.Select(row => $"{row.Port} {row.ReservationText} {row.CertificateText}"));
+        Assert.Same(rows[0], ports.SelectedItem);
         ports.SelectedItem = rows[2];
         await Click(portDialog, "Přidej certifikát");
         await PickCertificate(window);
