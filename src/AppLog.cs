@@ -16,10 +16,7 @@ public static class AppLog
     {
         try
         {
-            var folder = Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-                "MELTETIX",
-                "zSslBindingsEditor");
+            var folder = Path.GetDirectoryName(UiSettingsStore.GetSettingsPath())!;
             // Calls come from several threads; the lock keeps their lines whole.
             lock (Sync)
             {

@@ -55,7 +55,7 @@ public static class UiSettingsStore
         }
     }
 
-    private static string GetSettingsPath()
+    internal static string GetSettingsPath()
     {
         return Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
