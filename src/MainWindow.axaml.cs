@@ -14,6 +14,7 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
 {
     private readonly NetshHttpService _netshHttpService = new();
     private SslCertificateBinding? _selectedBinding;
+    private int _selectionLoadVersion;
     private string _statusText = "Připraveno.";
 
     public ObservableCollection<SslCertificateBinding> Bindings { get; } = new();
@@ -50,7 +51,7 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
             _selectedBinding = value;
             OnPropertyChanged();
             // Fire and forget, so selecting a row never blocks; details and reservations are
-            // cleared at once and filled when the query completes.
+            // cleared at once and filled when the query completes, unless a newer load started.
             _ = LoadSelectionDetailsAsync(value);
         }
     }
@@ -209,16 +210,26 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
 
             AppLog.Info($"Replace certificate selected. name={certificate.Name}; thumbprint={certificate.Thumbprint}; validTo={certificate.NotAfter:O}");
             StatusText = $"Měním certifikát na {binding.IpPort}...";
-            // Delete runs before add; if the add fails, the endpoint is left with no certificate
-            // and the refresh that would show this is skipped.
+            // Delete runs before add; if the add fails, the previous certificate is bound again so
+            // the endpoint is not left without one.
             await _netshHttpService.DeleteSslCertificateBindingAsync(binding);
-            await _netshHttpService.AddSslCertificateBindingAsync(binding, certificate.Thumbprint);
+            try
+            {
+                await _netshHttpService.AddSslCertificateBindingAsync(binding, certificate.Thumbprint);
+            }
+            catch
+            {
+                await _netshHttpService.AddSslCertificateBindingAsync(binding, binding.CertificateHash);
+                throw;
+            }
+
             StatusText = $"Certifikát na {binding.IpPort} byl vyměněn.";
             await RefreshBindingsAsync();
         }
         catch (Exception ex)
         {
             AppLog.Error("Replace certificate failed.", ex);
+            await RefreshBindingsAsync();
             StatusText = $"Výměna certifikátu selhala: {ex.Message.Trim()}";
         }
     }
@@ -310,6 +321,7 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
 
     private async System.Threading.Tasks.Task LoadSelectionDetailsAsync(SslCertificateBinding? binding)
     {
+        var loadVersion = ++_selectionLoadVersion;
         CertificateDetails.Clear();
         UrlReservations.Clear();
 
@@ -334,6 +346,11 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
         try
         {
             var reservations = await _netshHttpService.GetUrlReservationsForPortAsync(binding.Port.Value);
+            if (loadVersion != _selectionLoadVersion)
+            {
+                return;
+            }
+
             foreach (var reservation in reservations)
             {
                 UrlReservations.Add(reservation);
@@ -348,7 +365,10 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
         }
         catch (Exception ex)
         {
-            UrlReservations.Add(new UrlReservation("Načtení URL rezervací selhalo", ex.Message.Trim(), false, null));
+            if (loadVersion == _selectionLoadVersion)
+            {
+                UrlReservations.Add(new UrlReservation("Načtení URL rezervací selhalo", ex.Message.Trim(), false, null));
+            }
         }
     }
 
@@ -736,8 +756,17 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
             }
 
             // Hostname-style flag is carried from the replaced binding; a new manual endpoint is
-            // always treated as IP:port.
-            await _netshHttpService.AddSslCertificateBindingAsync(targetEndpoint, certificate.Thumbprint, existingBinding?.IsHostnamePort ?? false);
+            // always treated as IP:port. If the add fails, the replaced binding is added back.
+            try
+            {
+                await _netshHttpService.AddSslCertificateBindingAsync(targetEndpoint, certificate.Thumbprint, existingBinding?.IsHostnamePort ?? false);
+            }
+            catch when (existingBinding is not null)
+            {
+                await _netshHttpService.AddSslCertificateBindingAsync(existingBinding, existingBinding.CertificateHash);
+                throw;
+            }
+
             StatusText = $"Certifikát byl přidán na {targetEndpoint}.";
             await RefreshBindingsAsync();
             return true;
@@ -745,6 +774,7 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
         catch (Exception ex)
         {
             AppLog.Error("Add certificate binding failed.", ex);
+            await RefreshBindingsAsync();
             StatusText = $"Přidání certifikátu selhalo: {ex.Message.Trim()}";
             return false;
         }

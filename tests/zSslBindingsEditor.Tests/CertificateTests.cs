@@ -40,6 +40,15 @@ public class CertificateTests : WindowTest
         await Click(picker, "Přidej");
     }
 
+    /// <summary>
+    /// netsh refuses to add a binding with the test's certificate, as Windows does for one without a usable private key.
+    /// </summary>
+    private string FailAddingTheTestCertificate() => FakeNetsh($"""
+        #!/bin/sh
+        case "$*" in *"add sslcert"*{_certificate.Thumbprint}*) echo "SSL Certificate add failed, Error: 1312"; exit 1;; esac
+        exec "{Stubs}/netsh" "$@"
+        """);
+
     private static bool HasBinding(string endpoint, string hash) =>
         Regex.Replace(Netsh("http show sslcert"), @"\s", "").Contains($"{endpoint}CertificateHash:{hash}", StringComparison.OrdinalIgnoreCase);
 
@@ -49,6 +58,14 @@ public class CertificateTests : WindowTest
         Netsh("http add sslcert ipport=0.0.0.0:8443 certhash=AA appid={1}");
         Netsh("http add sslcert hostnameport=example.com:443 certhash=BB appid={2}");
         var window = await OpenAsync();
+
+        var failingNetsh = FailAddingTheTestCertificate();
+        await Click(window, button => button.Tag == window.Bindings[0] && Equals(ToolTip.GetTip(button), "Vyměnit certifikát"));
+        await PickCertificate(window);
+        await WaitFor(() => window.StatusText.StartsWith("Výměna certifikátu selhala: SSL Certificate add failed"));
+        Assert.True(HasBinding("Hostname:port:example.com:443", "BB"));
+        Assert.Contains(window.Bindings[0].ApplicationId, Netsh("http show sslcert"));
+        File.Delete(failingNetsh);
 
         foreach (var binding in window.Bindings.ToArray())
         {
@@ -90,6 +107,19 @@ public class CertificateTests : WindowTest
         await Click(portDialog, "Přidej certifikát");
         await Answer(window, "Certifikat už existuje", "Ne");
         Assert.True(HasBinding("IP:port:0.0.0.0:8443", "AA"));
+
+        var failingNetsh = FailAddingTheTestCertificate();
+        await Click(window, "SSL binding (certifikát)");
+        portDialog = await Dialog(window, "Seznam portů pro přiřazení certifikátu");
+        ports = portDialog.GetVisualDescendants().OfType<DataGrid>().Single();
+        ports.SelectedItem = ((IEnumerable<ReservationPortInfo>)ports.ItemsSource!).Single(row => row.Port == 8443);
+        await Click(portDialog, "Přidej certifikát");
+        await Click(await Dialog(window, "Certifikat už existuje"), "Ano");
+        await PickCertificate(window);
+        await WaitFor(() => window.StatusText.StartsWith("Přidání certifikátu selhalo: SSL Certificate add failed"));
+        Assert.True(HasBinding("IP:port:0.0.0.0:8443", "AA"));
+        Assert.Contains(window.Bindings.Single(binding => binding.Port == 8443).ApplicationId, Netsh("http show sslcert"));
+        File.Delete(failingNetsh);
 
         await Click(window, "SSL binding (certifikát)");
         await Click(await Dialog(window, "Seznam portů pro přiřazení certifikátu"), "Přidej nový");

@@ -8,8 +8,7 @@ public class RuleTests : WindowTest
     [Fact]
     public async Task Netsh_keys_match_in_any_spacing_and_case_and_a_block_without_endpoint_is_dropped()
     {
-        var fake = Directory.CreateDirectory(Path.Combine(Folder, "fake")).FullName;
-        File.WriteAllText(Path.Combine(fake, "netsh"), """
+        FakeNetsh("""
             #!/bin/sh
             cat <<'EOF'
                 Certificate Hash : orphan
@@ -20,8 +19,6 @@ public class RuleTests : WindowTest
                 Certificate Store Name : My
             EOF
             """);
-        File.SetUnixFileMode(Path.Combine(fake, "netsh"), UnixFileMode.UserRead | UnixFileMode.UserExecute);
-        Environment.SetEnvironmentVariable("PATH", fake + ":" + Environment.GetEnvironmentVariable("PATH"));
 
         var bindings = await new NetshHttpService().GetSslCertificateBindingsAsync();
 

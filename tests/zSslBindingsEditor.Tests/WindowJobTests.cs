@@ -14,6 +14,7 @@ public class WindowJobTests : WindowTest
     {
         Netsh("http add sslcert ipport=0.0.0.0:8443 certhash=AA appid={1}");
         Netsh("http add sslcert hostnameport=example.com:web certhash=BB appid={2}");
+        Netsh("http add sslcert ipport=0.0.0.0:9443 certhash=CC appid={3}");
         Netsh("http add urlacl url=https://+:8443/a/ user=Everyone");
         Netsh("http add urlacl url=https://+:9443/b/ user=Everyone");
         var window = await OpenAsync();
@@ -25,9 +26,17 @@ public class WindowJobTests : WindowTest
         Assert.Equal("Disabled", details["Negotiate Client Certificate"]);
         Assert.Equal("0.0.0.0:8443", details["IP:port"]);
 
-        window.SelectedBinding = window.Bindings[1];
+        window.SelectedBinding = window.Bindings[2];
         await WaitFor(() => window.UrlReservations.Count > 0);
         Assert.Equal("Port nebyl rozpoznán.", window.UrlReservations.Single().Url);
+
+        // A row picked while the previous row's reservations are still loading shows only its own.
+        window.SelectedBinding = window.Bindings[1];
+        window.SelectedBinding = window.Bindings[0];
+        await WaitFor(() => window.UrlReservations.Any(row => row.Url == "https://+:8443/a/"));
+        var settled = DateTime.Now.AddSeconds(0.5);
+        await WaitFor(() => DateTime.Now > settled);
+        Assert.Equal(new[] { "https://+:8443/a/" }, window.UrlReservations.Select(row => row.Url));
     }
 
     [AvaloniaFact]

@@ -16,7 +16,7 @@ namespace zSslBindingsEditor.Tests;
 /// </summary>
 public class WindowTest : IDisposable
 {
-    private static readonly string Stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs"));
+    protected static readonly string Stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs"));
 
     protected readonly string Folder = Directory.CreateTempSubdirectory("zssl-").FullName;
 
@@ -36,6 +36,18 @@ public class WindowTest : IDisposable
         AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 
     public virtual void Dispose() => Directory.Delete(Folder, recursive: true);
+
+    /// <summary>
+    /// Puts the test's own netsh script before stubs/netsh on PATH; deleting the file lets stubs/netsh answer again.
+    /// </summary>
+    protected string FakeNetsh(string script)
+    {
+        var file = Path.Combine(Directory.CreateDirectory(Path.Combine(Folder, "fake")).FullName, "netsh");
+        File.WriteAllText(file, script);
+        File.SetUnixFileMode(file, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        Environment.SetEnvironmentVariable("PATH", Path.GetDirectoryName(file) + ":" + Environment.GetEnvironmentVariable("PATH"));
+        return file;
+    }
 
     protected static string Netsh(string arguments)
     {
