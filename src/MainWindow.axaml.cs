@@ -728,7 +728,7 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
         // Replacement keeps the existing endpoint text, which may be a hostname form, even when a
         // different IP:port was typed.
         var targetEndpoint = existingBinding?.IpPort ?? ipPort;
-        AppLog.Info($"Add certificate binding started. endpoint={targetEndpoint}, existing={existingBinding?.IpPort ?? "none"}, endpointKind={existingBinding?.EndpointKind ?? "IP:port"}.");
+        AppLog.Info($"Add certificate binding started. endpoint={targetEndpoint}, existing={existingBinding?.IpPort ?? "none"}, endpointKind={existingBinding?.EndpointKind ?? SslCertificateBinding.IpPortEndpointKind}.");
         // Replacement is confirmed before the certificate picker opens, so declining never starts
         // a selection.
         if (existingBinding is not null &&

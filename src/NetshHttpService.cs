@@ -233,10 +233,10 @@ public sealed class NetshHttpService
                 return;
             }
 
-            var endpointKind = "IP:port";
+            var endpointKind = SslCertificateBinding.IpPortEndpointKind;
             if (!TryGetValue(current, endpointKind, out var endpoint))
             {
-                endpointKind = "Hostname:port";
+                endpointKind = SslCertificateBinding.HostnamePortEndpointKind;
                 if (!TryGetValue(current, endpointKind, out endpoint))
                 {
                     return;
@@ -387,7 +387,7 @@ public sealed class NetshHttpService
             return null;
         }
 
-        return (line[..separator].Trim(), line[(separator + 3)..].Trim());
+        return (line[..separator].Trim(), line[(separator + separatorText.Length)..].Trim());
     }
 
     private static bool TryParsePort(string endpoint, out int port)
@@ -521,7 +521,7 @@ public sealed class NetshHttpService
         string.Equals(actual.Replace(" ", "", StringComparison.Ordinal), expected.Replace(" ", "", StringComparison.Ordinal), StringComparison.OrdinalIgnoreCase);
 
     private static bool IsEndpointKey(string key) =>
-        IsKey(key, "IP:port") || IsKey(key, "Hostname:port");
+        IsKey(key, SslCertificateBinding.IpPortEndpointKind) || IsKey(key, SslCertificateBinding.HostnamePortEndpointKind);
 
     private static Task<string> RunNetshAsync(string arguments) =>
         RunProcessAsync("netsh", arguments);
