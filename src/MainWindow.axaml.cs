@@ -659,6 +659,16 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
         };
         addNewButton.Click += (_, _) => dialog.Close(new CertificatePortDialogResult { AddNew = true });
 
+        var closeButton = new Button
+        {
+            Content = "Zavřít",
+            MinWidth = 88,
+            HorizontalAlignment = HorizontalAlignment.Center,
+            HorizontalContentAlignment = HorizontalAlignment.Center,
+            VerticalContentAlignment = VerticalAlignment.Center
+        };
+        closeButton.Click += (_, _) => dialog.Close(null);
+
         dialog.Content = new Grid
         {
             Margin = new Thickness(0, 12, 0, 12),
@@ -677,24 +687,11 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
                     {
                         addButton,
                         addNewButton,
-                        new Button
-                        {
-                            Content = "Zavřít",
-                            MinWidth = 88,
-                            Command = null,
-                            HorizontalAlignment = HorizontalAlignment.Center,
-                            HorizontalContentAlignment = HorizontalAlignment.Center,
-                            VerticalContentAlignment = VerticalAlignment.Center
-                        }
+                        closeButton
                     }
                 }
             }
         };
-
-        (((Grid)dialog.Content).Children[1] as StackPanel)!
-            .Children.OfType<Button>()
-            .Last()
-            .Click += (_, _) => dialog.Close(null);
 
         return await dialog.ShowDialog<CertificatePortDialogResult?>(this);
     }
@@ -869,6 +866,7 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
         acceptButton.Click += (_, _) => dialog.Close(certificatesList.SelectedItem as CertificateOption);
         cancelButton.Click += (_, _) => dialog.Close(null);
 
+        var header = CreateCertificateHeader();
         dialog.Content = new Grid
         {
             Margin = new Thickness(12),
@@ -877,7 +875,7 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
             Children =
             {
                 new TextBlock { Text = "Local Machine / My" },
-                CreateCertificateHeader(),
+                header,
                 certificatesList,
                 new StackPanel
                 {
@@ -895,7 +893,7 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
         };
         // Header and list are moved to rows 1 and 2 here because the initializer sets a row only
         // on the button panel.
-        Grid.SetRow(((Grid)dialog.Content).Children[1], 1);
+        Grid.SetRow(header, 1);
         Grid.SetRow(certificatesList, 2);
 
         return await dialog.ShowDialog<CertificateOption?>(this);
