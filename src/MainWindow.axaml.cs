@@ -36,7 +36,7 @@ public partial class MainWindow : Window, System.ComponentModel.INotifyPropertyC
         Closing += (_, _) => SaveUiSettings();
     }
 
-    public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
+    public new event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
 
     public SslCertificateBinding? SelectedBinding
     {
